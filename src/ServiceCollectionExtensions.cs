@@ -35,7 +35,7 @@ public static class ServiceCollectionExtensions
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IFuseSecretReleaseAdapter, OnePasswordMetadataOnlySecretReleaseAdapter>());
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IFuseSecretReleaseAdapter, ElvetoSecretsMetadataOnlySecretReleaseAdapter>());
         services.TryAddScoped<IFuseProviderWebhookSecretResolver, RejectingFuseProviderWebhookSecretResolver>();
-        services.TryAddScoped<IFuseApprovalRepository, InMemoryFuseApprovalRepository>();
+        services.TryAddSingleton<IFuseApprovalRepository, InMemoryFuseApprovalRepository>();
         // These two always add, unlike the lines above. A second call, or an earlier host
         // registration, leaves several entries, and resolving the single service returns the last
         // one added.

@@ -686,7 +686,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
 
     /// <summary>
     /// The stored policy and distribution plan are serialized with Web defaults, camelCase, which
-    /// is why "distributionPlan", "targets", "targetType" and "targetUid" are read back in
+    /// is why "distributionPlan", "approvers", "resolutionKind" and "targetUid" are read back in
     /// camelCase.
     /// </summary>
     private static string CreateRequestMetadata(FuseApprovalRequestDescriptor descriptor, FuseApprovalPolicyEvaluationRecord policy, FuseApprovalDistributionPlanRecord distributionPlan)
@@ -783,15 +783,15 @@ public sealed class FuseApprovalService : IFuseApprovalService
         }
         using (document)
         {
-            if (!document.RootElement.TryGetProperty("distributionPlan", out var plan) || !plan.TryGetProperty("targets", out var targets) || targets.ValueKind != JsonValueKind.Array)
+            if (!document.RootElement.TryGetProperty("distributionPlan", out var plan) || !plan.TryGetProperty("approvers", out var targets) || targets.ValueKind != JsonValueKind.Array)
             {
                 yield break;
             }
             foreach (JsonElement target in targets.EnumerateArray())
             {
-                // Only targets whose targetType is "identity", compared case-insensitively, count.
+                // Only approvers whose resolutionKind is "identity", compared case-insensitively, count.
                 // Other target types, such as groups or channels, never authorize an actor.
-                if (target.TryGetProperty("targetType", out var targetType) && string.Equals(targetType.GetString(), "identity", StringComparison.OrdinalIgnoreCase) && target.TryGetProperty("targetUid", out var targetUid))
+                if (target.TryGetProperty("resolutionKind", out var targetType) && string.Equals(targetType.GetString(), "identity", StringComparison.OrdinalIgnoreCase) && target.TryGetProperty("targetUid", out var targetUid))
                 {
                     // GetString throws if targetUid is present but not a string or null.
                     string uid = targetUid.GetString();

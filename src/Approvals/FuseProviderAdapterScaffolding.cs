@@ -5,17 +5,6 @@ using Elveto.Fuse.Domain.Approvals;
 namespace Elveto.Fuse.Modules.Approvals;
 
 /// <summary>
-/// Runtime strategy for webhook secret retrieval.
-/// Live implementations should resolve secrets by reference key (for example op://vault/item/field).
-/// </summary>
-public interface IFuseProviderWebhookSecretResolver
-{
-    Task<string> ResolveWebhookSecretAsync(
-        FuseTenantProviderBindingRecord tenantBinding,
-        CancellationToken cancellationToken = default);
-}
-
-/// <summary>
 /// Default secret resolver used until live secret-broker integration is wired.
 /// </summary>
 public sealed class RejectingFuseProviderWebhookSecretResolver : IFuseProviderWebhookSecretResolver
@@ -258,16 +247,16 @@ public sealed class FuseGitHubProviderAdapterScaffold :
             ExternalEventId: externalEventId,
             ExternalInstallationId: externalInstallationId,
             ApprovalRequestUid: approvalRequestUid,
-            Action: action,
+            ActionCode: action,
             IdempotencyKey: idempotencyKey,
             PayloadHash: payloadHash,
-            InputRevision: headSha,
-            VerificationEvidence: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            ProviderRevision: headSha,
+            StaleStateFields: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["headSha"] = headSha,
                 ["pullRequestState"] = pullRequestState
             },
-            ExtensionMetadata: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            ExtractedFields: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["actorUid"] = actorUid,
                 ["actorDisplayName"] = actorUid,
@@ -452,17 +441,17 @@ public sealed class FuseTeamsProviderAdapterScaffold :
             ExternalEventId: externalEventId,
             ExternalInstallationId: externalInstallationId,
             ApprovalRequestUid: approvalRequestUid,
-            Action: action,
+            ActionCode: action,
             IdempotencyKey: idempotencyKey,
             PayloadHash: payloadHash,
-            InputRevision: cardVersion,
-            VerificationEvidence: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            ProviderRevision: cardVersion,
+            StaleStateFields: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["cardVersion"] = cardVersion,
                 ["actionTimestamp"] = actionTimestamp,
                 ["cardState"] = cardState
             },
-            ExtensionMetadata: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            ExtractedFields: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["actorUid"] = actorUid,
                 ["actorDisplayName"] = actorDisplayName,

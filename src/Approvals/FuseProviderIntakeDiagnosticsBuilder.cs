@@ -126,7 +126,8 @@ namespace Elveto.Fuse.Modules.Approvals
             }
 
             // Any dead letter, failed signature or recorded error wins over the Accepted check
-            // below, so a dead-lettered event never reads as Verified.
+            // below, so a dead-lettered event never reads as Verified; an accepted or processed verified
+            // event does.
             if (lastEvent.Status == FuseIntegrationEventStatus.DeadLetter
                 || (lastEvent.SignatureVerified == false)
                 || !string.IsNullOrWhiteSpace(lastEvent.LastError))
@@ -134,7 +135,7 @@ namespace Elveto.Fuse.Modules.Approvals
                 return FuseWebhookIntakeStatus.RequiresSignatureRotation;
             }
 
-            if (lastEvent.Status == FuseIntegrationEventStatus.Accepted && lastEvent.SignatureVerified)
+            if (lastEvent.Status is FuseIntegrationEventStatus.Accepted or FuseIntegrationEventStatus.Processed && lastEvent.SignatureVerified)
             {
                 return FuseWebhookIntakeStatus.Verified;
             }

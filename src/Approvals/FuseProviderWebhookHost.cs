@@ -1,5 +1,4 @@
 using Elveto.Fuse.Domain.Approvals;
-using Elveto.Fuse.Modules.FuseLink;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Elveto.Fuse.Modules.Approvals;

@@ -174,8 +174,9 @@ public sealed class InMemoryFuseApprovalRepository : IFuseApprovalRepository
     {
         lock (gate)
         {
+            // A blank approvalRequestUid returns the whole audit, as the outbox list does.
             return Task.FromResult<IReadOnlyList<FuseApprovalAuditRecord>>(audit
-                .Where(row => row.ApprovalRequestUid.Equals(approvalRequestUid, StringComparison.OrdinalIgnoreCase))
+                .Where(row => string.IsNullOrWhiteSpace(approvalRequestUid) || row.ApprovalRequestUid.Equals(approvalRequestUid, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(row => row.Id)
                 .ToArray());
         }

@@ -161,11 +161,11 @@ internal static class ProviderScaffoldingValidation
         // alternate spelling.
         FuseApprovalDecisionAction? action = request.Validation.ActionCode.ToLowerInvariant() switch
         {
-            "approve" or "approved" => FuseApprovalDecisionAction.Approved,
-            "rejected" or "reject" => FuseApprovalDecisionAction.Rejected,
-            "defer" => FuseApprovalDecisionAction.Deferred,
-            "request-changes" or "request_changes" => FuseApprovalDecisionAction.ChangesRequested,
-            "hold-for-review" => FuseApprovalDecisionAction.HeldForReview,
+            "approve" or "approved" => FuseApprovalDecisionAction.Approve,
+            "rejected" or "reject" => FuseApprovalDecisionAction.Reject,
+            "defer" => FuseApprovalDecisionAction.Defer,
+            "request-changes" or "request_changes" => FuseApprovalDecisionAction.RequestChanges,
+            "hold-for-review" => FuseApprovalDecisionAction.HoldForReview,
             _ => null,
         };
 
@@ -191,7 +191,7 @@ internal static class ProviderScaffoldingValidation
             : request.DefaultRationale;
 
         return new FuseProviderInboundActionNormalizationResult(
-            Accepted: true,
+            IsValid: true,
             Action: action.Value,
             FailureCode: string.Empty,
             FailureReason: string.Empty,
@@ -200,7 +200,7 @@ internal static class ProviderScaffoldingValidation
             ActorUid: actorUid,
             ActorDisplayName: actorDisplayName,
             Surface: request.Surface,
-            DecisionRationale: rationale,
+            Rationale: rationale,
             IdempotencyKey: request.Validation.IdempotencyKey,
             ExternalEventId: request.Validation.ExternalEventId,
             ExternalInstallationId: request.Validation.ExternalInstallationId,
@@ -219,7 +219,7 @@ internal static class ProviderScaffoldingValidation
         FuseProviderWebhookValidationResult validation,
         string surface)
         => new(
-            Accepted: false,
+            IsValid: false,
             Action: null,
             FailureCode: code,
             FailureReason: reason,
@@ -228,7 +228,7 @@ internal static class ProviderScaffoldingValidation
             ActorUid: string.Empty,
             ActorDisplayName: string.Empty,
             Surface: surface,
-            DecisionRationale: string.Empty,
+            Rationale: string.Empty,
             IdempotencyKey: validation.IdempotencyKey,
             ExternalEventId: validation.ExternalEventId,
             ExternalInstallationId: validation.ExternalInstallationId,
@@ -261,10 +261,10 @@ internal static class ProviderScaffoldingValidation
         }
 
         return new FuseProviderStaleStateAssessment(
-            StaleDetected: drifted.Count > 0,
-            ExpectedStaleState: expectedFields,
-            ActualStaleState: new Dictionary<string, string>(actual, StringComparer.OrdinalIgnoreCase),
-            DriftedFields: drifted);
+            IsStale: drifted.Count > 0,
+            ExpectedFields: expectedFields,
+            ActualFields: new Dictionary<string, string>(actual, StringComparer.OrdinalIgnoreCase),
+            ChangedFields: drifted);
     }
 
     /// <summary>
