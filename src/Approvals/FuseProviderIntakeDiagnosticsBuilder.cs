@@ -125,9 +125,8 @@ namespace Elveto.Fuse.Modules.Approvals
                 return FuseWebhookIntakeStatus.Configured;
             }
 
-            // Any dead letter, failed signature or recorded error wins over the Accepted check
-            // below, so a dead-lettered event never reads as Verified; an accepted or processed verified
-            // event does.
+            // Any dead letter, failed signature or recorded error wins over the Verified check
+            // below, so a dead-lettered event never reads as Verified.
             if (lastEvent.Status == FuseIntegrationEventStatus.DeadLetter
                 || (lastEvent.SignatureVerified == false)
                 || !string.IsNullOrWhiteSpace(lastEvent.LastError))
