@@ -102,7 +102,7 @@ public sealed class ElvetoSecretsTests
     }
 
     [Fact]
-    public async Task Release_refuses_another_identity_an_unknown_lease_and_a_record_that_fails_decryption()
+    public async Task Release_refuses_another_identity_an_unknown_lease_another_kind_of_reference_and_a_record_that_fails_decryption()
     {
         var metadata = await RegisterAsync();
         await BootstrapAsync();
@@ -110,6 +110,9 @@ public sealed class ElvetoSecretsTests
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => ReleaseValueAsync(lease.LeaseUid, "bob"));
         await Assert.ThrowsAsync<KeyNotFoundException>(() => ReleaseValueAsync("missing"));
+        var opLease = await host.ApprovedLeaseAsync("op://vault/item/field");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ReleaseValueAsync(opLease.LeaseUid));
+        Assert.Equal(0, (await host.Call(service => service.ListLeasesAsync(opLease.ApprovalRequestUid)))[0].UseCount);
 
         var store = host.GetRequiredService<IElvetoSecretEncryptedValueStore>();
         var stored = await store.FindCurrentEncryptedValueAsync(metadata.SecretUid);

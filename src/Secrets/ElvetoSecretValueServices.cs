@@ -72,7 +72,9 @@ public sealed class ElvetoSecretValueReleaseService : IElvetoSecretValueReleaseS
 
     public async Task<ElvetoSecretValueReleaseRecord> ReleaseValueAsync(string leaseUid, FuseSecretReleaseRedemptionRequest request, CancellationToken cancellationToken = default)
     {
-        FuseSecretReleaseRedemptionRecord? redemption = await approvals.ReleaseSecretLeaseAsync(leaseUid, request, cancellationToken).ConfigureAwait(false);
+        // Only the Elveto Secrets adapter may release here, so a lease for another kind of
+        // reference is refused before its use is spent.
+        FuseSecretReleaseRedemptionRecord? redemption = await approvals.ReleaseSecretLeaseAsync(leaseUid, request with { AdapterKey = "elveto.secrets" }, cancellationToken).ConfigureAwait(false);
         if (redemption is null)
         {
             throw new KeyNotFoundException($"Lease '{leaseUid}' was not found.");
