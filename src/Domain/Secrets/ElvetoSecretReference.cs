@@ -27,14 +27,15 @@ public sealed record ElvetoSecretReference(
 
         // Tenant, environment, product, at least one scope segment and the name; no segment may
         // be empty or hold blanks.
-        string[] segments = trimmed[Scheme.Length..].Split('/');
+        string path = trimmed[Scheme.Length..];
+        string[] segments = path.Split('/');
         if (segments.Length < 5 || segments.Any(segment => segment.Length == 0 || segment.Any(char.IsWhiteSpace)))
         {
             return false;
         }
 
         reference = new ElvetoSecretReference(
-            Scheme + string.Join('/', segments),
+            Scheme + path,
             segments[0],
             segments[1],
             segments[2],
