@@ -36,11 +36,8 @@ public static class ServiceCollectionExtensions
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IFuseSecretReleaseAdapter, ElvetoSecretsMetadataOnlySecretReleaseAdapter>());
         services.TryAddScoped<IFuseProviderWebhookSecretResolver, RejectingFuseProviderWebhookSecretResolver>();
         services.TryAddSingleton<IFuseApprovalRepository, InMemoryFuseApprovalRepository>();
-        // These two always add, unlike the lines above. A second call, or an earlier host
-        // registration, leaves several entries, and resolving the single service returns the last
-        // one added.
-        services.AddScoped<IFuseApprovalService, FuseApprovalService>();
-        services.AddScoped<IFuseProviderWebhookIntakeService, FuseProviderWebhookIntakeService>();
+        services.TryAddScoped<IFuseApprovalService, FuseApprovalService>();
+        services.TryAddScoped<IFuseProviderWebhookIntakeService, FuseProviderWebhookIntakeService>();
         return services;
     }
 

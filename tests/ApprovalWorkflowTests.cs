@@ -23,6 +23,21 @@ public sealed class ApprovalWorkflowTests
     }
 
     [Fact]
+    public void Services_the_host_registered_before_AddFuseApplication_are_kept()
+    {
+        var hostFactories = new List<string>();
+        using var provider = Build(services =>
+        {
+            services.AddScoped<IFuseApprovalService>(sp => { hostFactories.Add("approvals"); return ActivatorUtilities.CreateInstance<FuseApprovalService>(sp); });
+            services.AddScoped<IFuseProviderWebhookIntakeService>(sp => { hostFactories.Add("intake"); return ActivatorUtilities.CreateInstance<FuseProviderWebhookIntakeService>(sp); });
+        });
+        using var scope = provider.CreateScope();
+        scope.ServiceProvider.GetRequiredService<IFuseProviderWebhookIntakeService>();
+
+        Assert.Equal(["intake", "approvals"], hostFactories);
+    }
+
+    [Fact]
     public async Task Request_kinds_are_listed_and_found_ignoring_case()
     {
         var kinds = await host.Call(service => service.ListRequestKindDescriptorsAsync());
@@ -111,8 +126,12 @@ public sealed class ApprovalWorkflowTests
         var request = await host.CreateAsync();
 
         Assert.Equal(FuseApprovalRequestStatus.Claimed, (await host.Call(service => service.ClaimAsync(request.ApprovalRequestUid, By("bob"))))!.Status);
-        Assert.Equal(FuseApprovalRequestStatus.Pending, (await host.Call(service => service.ReleaseClaimAsync(request.ApprovalRequestUid, By("bob"))))!.Status);
-        Assert.Equal(FuseApprovalRequestStatus.Approved, (await host.Call(service => service.ApproveAsync(request.ApprovalRequestUid, By(" ALICE "))))!.Status);
+        Assert.Equal(FuseApprovalRequestStatus.Pending, (await host.Call(service => service.ReleaseClaimAsync(request.ApprovalRequestUid, By("bob", null))))!.Status);
+        Assert.Equal(FuseApprovalRequestStatus.Claimed, (await host.Call(service => service.ClaimAsync(request.ApprovalRequestUid, By("bob", null))))!.Status);
+        Assert.Equal(FuseApprovalRequestStatus.Approved, (await host.Call(service => service.ApproveAsync(request.ApprovalRequestUid, By(" ALICE ", null))))!.Status);
+
+        var outbox = await host.Call(service => service.ListOutboxEventsAsync(request.ApprovalRequestUid));
+        Assert.Equal(5, outbox.Select(row => row.IdempotencyKey).Distinct().Count());
 
         var lease = Assert.Single(await host.Call(service => service.ListLeasesAsync(request.ApprovalRequestUid)));
         Assert.Equal(("req-1", 1, 0), (lease.IssuedToIdentity, lease.MaxUses, lease.UseCount));

@@ -68,7 +68,7 @@ internal static class FuseTestHost
         return new FuseApprovalRequestCreateRequest(tenantUid, "FS", "prod", Kind, riskLevel, Requester, "service", "svc-1", "Release 42", scope, expiresUtc);
     }
 
-    public static FuseApprovalDecisionRequest By(string actorUid, string rationale = "") => new(actorUid, actorUid + " name", "web", rationale);
+    public static FuseApprovalDecisionRequest By(string actorUid, string? rationale = "") => new(actorUid, actorUid + " name", "web", rationale);
 
     public static Task<FuseApprovalRequestRecord> CreateAsync(this ServiceProvider provider, FuseApprovalRequestCreateRequest? request = null)
         => provider.Call(service => service.CreateApprovalRequestAsync(request ?? NewRequest()));

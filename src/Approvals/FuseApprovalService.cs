@@ -507,7 +507,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         }
         ValidateDecisionRequest(request);
         // Reject, Defer, HoldForReview and RequestChanges pass requireRationale. Approve, Claim
-        // and ReleaseClaim may omit it, but the decision record still trims request.Rationale.
+        // and ReleaseClaim may omit it, and the decision record then has no rationale.
         if (requireRationale && string.IsNullOrWhiteSpace(request.Rationale))
         {
             throw new ArgumentException($"Rationale is required for action '{action}'.", "request");
@@ -540,7 +540,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         EnsureDecisionActorIsAuthorized(existing, request);
         DateTime now = DateTime.UtcNow;
         string surface = FuseApprovalSurfaceCodes.Normalize(request.Surface);
-        FuseApprovalDecisionRecord decision = new FuseApprovalDecisionRecord(NewUid(), existing.ApprovalRequestUid, action, request.ActorUid.Trim(), request.ActorDisplayName.Trim(), surface, request.Rationale.Trim(), NormalizeOptional(request.EvidenceRef), NormalizeOptional(request.ProviderRevision), now);
+        FuseApprovalDecisionRecord decision = new FuseApprovalDecisionRecord(NewUid(), existing.ApprovalRequestUid, action, request.ActorUid.Trim(), request.ActorDisplayName.Trim(), surface, request.Rationale?.Trim(), NormalizeOptional(request.EvidenceRef), NormalizeOptional(request.ProviderRevision), now);
         string eventSuffix = ToEventSuffix(action, targetStatus);
         FuseApprovalAuditRecord audit = CreateAudit(existing, request.ActorUid, surface, "approval-" + eventSuffix, "succeeded", request.Rationale, request.EvidenceRef);
         FuseIntegrationOutboxEventRecord outbox = CreateOutbox(existing, "fuse.approval." + eventSuffix + ".v1", targetStatus, surface, now);
@@ -587,7 +587,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
                 tenant = request.TenantUid,
                 approvalRequestUid = request.ApprovalRequestUid
             },
-            idempotencyKey = "fs:approval-request:" + request.ApprovalRequestUid + ":" + ToStatusCode(status),
+            idempotencyKey = "fs:approval-request:" + request.ApprovalRequestUid + ":" + ToStatusCode(status) + ":" + now.Ticks,
             routing = new
             {
                 target = "transform",

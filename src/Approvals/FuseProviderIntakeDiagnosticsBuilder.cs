@@ -255,7 +255,7 @@ namespace Elveto.Fuse.Modules.Approvals
             var separatorIndex = lastError.IndexOf(':');
             // With no usable text after the colon, or a colon at the start, the whole trimmed
             // error is the reason; "code:" gives "code:".
-            if (separatorIndex <= 0 || separatorIndex >= lastError.Length - 1)
+            if (separatorIndex <= 0 || string.IsNullOrWhiteSpace(lastError[(separatorIndex + 1)..]))
             {
                 return lastError.Trim();
             }

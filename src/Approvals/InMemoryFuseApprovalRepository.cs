@@ -272,7 +272,8 @@ public sealed class InMemoryFuseApprovalRepository : IFuseApprovalRepository
                 .Join(providers,
                     binding => binding.ProviderRegistrationUid,
                     provider => provider.ProviderRegistrationUid,
-                    (binding, provider) => new { binding, provider })
+                    (binding, provider) => new { binding, provider },
+                    StringComparer.OrdinalIgnoreCase)
                 .Where(row => row.provider.Enabled)
                 .OrderByDescending(row => row.provider.CreatedUtc)
                 .Select(row => row.provider)

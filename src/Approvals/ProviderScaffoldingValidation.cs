@@ -199,7 +199,7 @@ internal static class ProviderScaffoldingValidation
             TenantUid: request.Validation.TenantUid,
             ActorUid: actorUid,
             ActorDisplayName: actorDisplayName,
-            Surface: request.Surface,
+            Surface: string.IsNullOrWhiteSpace(request.Surface) ? defaultSurface : request.Surface,
             Rationale: rationale,
             IdempotencyKey: request.Validation.IdempotencyKey,
             ExternalEventId: request.Validation.ExternalEventId,

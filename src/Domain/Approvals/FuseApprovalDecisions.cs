@@ -15,7 +15,7 @@ public sealed record FuseApprovalDecisionRequest(
     string ActorUid,
     string ActorDisplayName,
     string Surface,
-    string Rationale,
+    string? Rationale,
     string? EvidenceRef = null,
     string? ProviderRevision = null);
 
@@ -26,7 +26,7 @@ public sealed record FuseApprovalDecisionRecord(
     string ActorUid,
     string ActorDisplayName,
     string Surface,
-    string Rationale,
+    string? Rationale,
     string? EvidenceRef,
     string? ProviderRevision,
     DateTime DecidedUtc);
