@@ -50,12 +50,11 @@ var binding = await Approvals(approvals => approvals.CreateTenantProviderBinding
 Console.WriteLine($"provider registered: {provider.ProviderRegistrationUid}, binding {binding.TenantProviderBindingUid}");
 
 var requester = new FuseRequesterIdentity("deployer", "Deployer");
-FuseApprovalRequestCreateRequest NewRequest(string approverUids, string? secretRef = null) => new(
+FuseApprovalRequestCreateRequest NewRequest(Dictionary<string, string> requestedScope) => new(
     tenant, "FS", "prod", "deploy.production", FuseApprovalRiskLevel.Medium, requester, "service", "billing-api", "Release 42",
-    secretRef is null ? new Dictionary<string, string> { ["approverUids"] = approverUids }
-        : new Dictionary<string, string> { ["approverUids"] = approverUids, ["secretRef"] = secretRef });
+    requestedScope);
 
-var request = await Approvals(approvals => approvals.CreateApprovalRequestAsync(NewRequest("alice", secretKey)));
+var request = await Approvals(approvals => approvals.CreateApprovalRequestAsync(NewRequest(new() { ["approverUids"] = "alice", ["secretRef"] = secretKey })));
 Console.WriteLine($"request created: {request.ApprovalRequestUid} {request.Status}");
 var approved = await Approvals(approvals => approvals.ApproveAsync(request.ApprovalRequestUid, new FuseApprovalDecisionRequest("alice", "Alice", "web", "Change window open")));
 Console.WriteLine($"request approved: {approved.ApprovalRequestUid} {approved.Status}");
@@ -65,7 +64,7 @@ var released = await Call<IElvetoSecretValueReleaseService, ElvetoSecretValueRel
     lease.LeaseUid, new FuseSecretReleaseRedemptionRequest(requester, "api", "Run the migration")));
 Console.WriteLine($"secret released for lease {released.LeaseUid}: value of {released.Value.Length} characters");
 
-var second = await Approvals(approvals => approvals.CreateApprovalRequestAsync(NewRequest("octocat")));
+var second = await Approvals(approvals => approvals.CreateApprovalRequestAsync(NewRequest(new() { ["approverUids"] = "octocat" })));
 string payload = JsonSerializer.Serialize(new
 {
     installation = new { id = 42 },
