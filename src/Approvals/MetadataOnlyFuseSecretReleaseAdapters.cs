@@ -87,7 +87,7 @@ public abstract class MetadataOnlyFuseSecretReleaseAdapter : IFuseSecretReleaseA
 
 /// <summary>
 /// 1Password adapter boundary. The reference format is vendor-specific and
-/// remains exact-match adapter ownership; this pass validates boundary shape
+/// remains exact-match adapter ownership; this adapter validates boundary shape
 /// and releases no secret material.
 /// </summary>
 public sealed class OnePasswordMetadataOnlySecretReleaseAdapter : MetadataOnlyFuseSecretReleaseAdapter
