@@ -56,7 +56,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         Require(tenantUid, "tenantUid");
         string normalizedTenantUid = tenantUid.Trim();
         // A stored policy wins. Otherwise a default is built for the trimmed tenant UID.
-        return await repository.FindTenantOperatorPolicyAsync(normalizedTenantUid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) ?? CreateDefaultTenantOperatorPolicy(normalizedTenantUid);
+        return await repository.FindTenantOperatorPolicyAsync(normalizedTenantUid, cancellationToken).ConfigureAwait(false) ?? CreateDefaultTenantOperatorPolicy(normalizedTenantUid);
     }
 
     public Task<FuseTenantOperatorPolicyRecord> UpsertTenantOperatorPolicyAsync(FuseTenantOperatorPolicyRecord policy, CancellationToken cancellationToken = default)
@@ -130,9 +130,9 @@ public sealed class FuseApprovalService : IFuseApprovalService
         int candidateTake = ((normalizedTenantUid == null && normalizedApproverUid == null) ? requestedTake : 250);
         // The filter runs before Take, so a take of 10 returns up to 10 matching rows rather than
         // 10 rows that are then filtered.
-        return (from request in await repository.ListRequestsAsync(status, candidateTake, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)
+        return (from request in await repository.ListRequestsAsync(status, candidateTake, cancellationToken).ConfigureAwait(false)
             where RequestMatchesQueueFilters(request, normalizedTenantUid, normalizedApproverUid)
-            select request).Take(requestedTake).Select((FuseApprovalRequestRecord request) => ToQueueItem(request, now)).ToArray();
+            select request).Take(requestedTake).Select(request => ToQueueItem(request, now)).ToArray();
     }
 
     public async Task<FuseApprovalQueueHealthRecord> GetApprovalQueueHealthAsync(int take = 250, int breachingSoonSeconds = 900, CancellationToken cancellationToken = default)
@@ -140,18 +140,18 @@ public sealed class FuseApprovalService : IFuseApprovalService
         DateTime now = DateTime.UtcNow;
         // The window is limited to between one minute and one day.
         int breachingSoonThreshold = Math.Clamp(breachingSoonSeconds, 60, 86400);
-        FuseApprovalQueueItemRecord[] items = (from request in await repository.ListRequestsAsync(null, Math.Clamp(take, 1, 500), cancellationToken).ConfigureAwait(continueOnCapturedContext: false)
+        FuseApprovalQueueItemRecord[] items = (from request in await repository.ListRequestsAsync(null, Math.Clamp(take, 1, 500), cancellationToken).ConfigureAwait(false)
             select ToQueueItem(request, now)).ToArray();
-        FuseApprovalQueueItemRecord[] activeItems = items.Where((FuseApprovalQueueItemRecord item) => IsActiveQueueStatus(item.Status)).ToArray();
+        FuseApprovalQueueItemRecord[] activeItems = items.Where(item => IsActiveQueueStatus(item.Status)).ToArray();
         FuseApprovalQueueItemRecord[] topAttentionItems = (from item in activeItems
             where item.IsExpired || IsBreachingSoon(item, breachingSoonThreshold)
             orderby (!item.IsExpired) ? 1 : 0, item.SecondsUntilExpiry ?? int.MaxValue, item.DwellSeconds descending
             select item).Take(25).ToArray();
         // Status keys use the same hyphenated codes as outbox events, such as "held-for-review".
-        Dictionary<string, int> statusCounts = items.GroupBy((FuseApprovalQueueItemRecord item) => item.Status).ToDictionary(group => ToStatusCode(group.Key), (group) => group.Count(), StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, int> statusCounts = items.GroupBy(item => item.Status).ToDictionary(group => ToStatusCode(group.Key), group => group.Count(), StringComparer.OrdinalIgnoreCase);
         // Max dwell is null when nothing is active, so an empty queue is not reported as zero
         // dwell.
-        return new FuseApprovalQueueHealthRecord(now, items.Length, activeItems.Length, activeItems.Count((FuseApprovalQueueItemRecord item) => item.Status == FuseApprovalRequestStatus.Pending), activeItems.Count((FuseApprovalQueueItemRecord item) => item.Status == FuseApprovalRequestStatus.Claimed), activeItems.Count((FuseApprovalQueueItemRecord item) => IsBreachingSoon(item, breachingSoonThreshold)), activeItems.Count((FuseApprovalQueueItemRecord item) => item.IsExpired), items.Count((FuseApprovalQueueItemRecord item) => item.Status == FuseApprovalRequestStatus.Expired), (activeItems.Length != 0) ? activeItems.Max((FuseApprovalQueueItemRecord item) => item.DwellSeconds) : ((int?)null), statusCounts, topAttentionItems);
+        return new FuseApprovalQueueHealthRecord(now, items.Length, activeItems.Length, activeItems.Count(item => item.Status == FuseApprovalRequestStatus.Pending), activeItems.Count(item => item.Status == FuseApprovalRequestStatus.Claimed), activeItems.Count(item => IsBreachingSoon(item, breachingSoonThreshold)), activeItems.Count(item => item.IsExpired), items.Count(item => item.Status == FuseApprovalRequestStatus.Expired), (activeItems.Length != 0) ? activeItems.Max(item => item.DwellSeconds) : ((int?)null), statusCounts, topAttentionItems);
     }
 
     public Task<FuseApprovalRequestRecord?> GetApprovalRequestAsync(string approvalRequestUid, CancellationToken cancellationToken = default)
@@ -179,15 +179,15 @@ public sealed class FuseApprovalService : IFuseApprovalService
             throw new ArgumentException("ApprovalRequestUid is required.", "approvalRequestUid");
         }
         string normalizedUid = approvalRequestUid.Trim();
-        FuseApprovalRequestRecord request = await repository.FindRequestAsync(normalizedUid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        FuseApprovalRequestRecord request = await repository.FindRequestAsync(normalizedUid, cancellationToken).ConfigureAwait(false);
         if (request == null)
         {
             return null;
         }
-        IReadOnlyList<FuseApprovalDecisionRecord> decisions = await repository.ListDecisionsAsync(normalizedUid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        IReadOnlyList<FuseApprovalAuditRecord> audit = await repository.ListAuditAsync(normalizedUid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        IReadOnlyList<FuseApprovalLeaseRecord> leases = await repository.ListLeasesAsync(normalizedUid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        IReadOnlyList<FuseIntegrationOutboxEventRecord> outbox = await repository.ListOutboxEventsAsync(normalizedUid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        IReadOnlyList<FuseApprovalDecisionRecord> decisions = await repository.ListDecisionsAsync(normalizedUid, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<FuseApprovalAuditRecord> audit = await repository.ListAuditAsync(normalizedUid, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<FuseApprovalLeaseRecord> leases = await repository.ListLeasesAsync(normalizedUid, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<FuseIntegrationOutboxEventRecord> outbox = await repository.ListOutboxEventsAsync(normalizedUid, cancellationToken).ConfigureAwait(false);
         return new FuseApprovalRequestDetailRecord(request, ToQueueItem(request, DateTime.UtcNow), decisions, audit, leases, outbox, ToTimeline(audit));
     }
 
@@ -242,12 +242,12 @@ public sealed class FuseApprovalService : IFuseApprovalService
             throw new ArgumentException("LeaseUid is required.", "leaseUid");
         }
         ValidateLeaseRedemptionRequest(request);
-        FuseApprovalLeaseRecord lease = await repository.FindLeaseAsync(leaseUid.Trim(), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        FuseApprovalLeaseRecord lease = await repository.FindLeaseAsync(leaseUid.Trim(), cancellationToken).ConfigureAwait(false);
         if (lease == null)
         {
             return null;
         }
-        FuseApprovalRequestRecord approval = await repository.FindRequestAsync(lease.ApprovalRequestUid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) ?? throw new InvalidOperationException($"Approval request '{lease.ApprovalRequestUid}' was not found for lease '{lease.LeaseUid}'.");
+        FuseApprovalRequestRecord approval = await repository.FindRequestAsync(lease.ApprovalRequestUid, cancellationToken).ConfigureAwait(false) ?? throw new InvalidOperationException($"Approval request '{lease.ApprovalRequestUid}' was not found for lease '{lease.LeaseUid}'.");
         // The approval is loaded before the lease rules are checked. A lease whose request row is
         // gone throws even when the lease itself is expired or used up.
         ValidateLeaseCanBeRedeemed(lease, request);
@@ -257,7 +257,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         FuseIntegrationOutboxEventRecord outbox = CreateLeaseOutbox(approval, lease, "fuse.approval.lease-redeemed.v1", surface, now);
         // The repository performs the actual increment. A null return here means it did not redeem
         // the lease, and the caller receives null as if the lease were missing.
-        FuseApprovalLeaseRecord redeemedLease = await repository.RedeemLeaseAsync(lease.LeaseUid, audit, outbox, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        FuseApprovalLeaseRecord redeemedLease = await repository.RedeemLeaseAsync(lease.LeaseUid, audit, outbox, cancellationToken).ConfigureAwait(false);
         if (redeemedLease == null)
         {
             return null;
@@ -274,7 +274,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
             throw new ArgumentException("LeaseUid is required.", "leaseUid");
         }
         ValidateSecretReleaseRedemptionRequest(request);
-        FuseApprovalLeaseRecord lease = await repository.FindLeaseAsync(leaseUid.Trim(), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        FuseApprovalLeaseRecord lease = await repository.FindLeaseAsync(leaseUid.Trim(), cancellationToken).ConfigureAwait(false);
         if (lease == null)
         {
             return null;
@@ -287,17 +287,17 @@ public sealed class FuseApprovalService : IFuseApprovalService
         IFuseSecretReleaseAdapter adapter = secretReleaseAdapterRegistry.Resolve(request.AdapterKey, secretReferenceKey);
         // The adapter validates the reference before redemption for the same reason. A reference
         // it rejects leaves the lease's use count unchanged.
-        await adapter.ValidateReferenceAsync(secretReferenceKey, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await adapter.ValidateReferenceAsync(secretReferenceKey, cancellationToken).ConfigureAwait(false);
         // Redemption reuses RedeemLeaseAsync, so identity, revocation, expiry and use-count rules,
         // plus the audit and outbox records, are applied exactly as for a plain lease redemption.
-        FuseApprovalLeaseRedemptionRecord redemption = await RedeemLeaseAsync(lease.LeaseUid, new FuseApprovalLeaseRedemptionRequest(request.Requester, request.Surface, request.Rationale, request.EvidenceRef), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        FuseApprovalLeaseRedemptionRecord redemption = await RedeemLeaseAsync(lease.LeaseUid, new FuseApprovalLeaseRedemptionRequest(request.Requester, request.Surface, request.Rationale, request.EvidenceRef), cancellationToken).ConfigureAwait(false);
         if (redemption == null)
         {
             return null;
         }
         // The adapter receives only the redemption record and the reference key. The registered
         // default adapters carry "MetadataOnly" in their names.
-        return await adapter.ReleaseAsync(new FuseSecretReleaseContext(redemption, secretReferenceKey, adapter.AdapterKey), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        return await adapter.ReleaseAsync(new FuseSecretReleaseContext(redemption, secretReferenceKey, adapter.AdapterKey), cancellationToken).ConfigureAwait(false);
     }
 
     public Task<FuseProviderRegistrationRecord> RegisterProviderAsync(FuseProviderRegistrationRequest request, CancellationToken cancellationToken = default)
@@ -358,7 +358,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         ValidateInboxEvent(request);
         // Duplicate deliveries are answered from the stored inbox record without re-running the
         // decision. The key is trimmed here and when stored, so whitespace variants collide.
-        FuseIntegrationInboxEventRecord existing = await repository.FindInboxEventByIdempotencyKeyAsync(request.IdempotencyKey.Trim(), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        FuseIntegrationInboxEventRecord existing = await repository.FindInboxEventByIdempotencyKeyAsync(request.IdempotencyKey.Trim(), cancellationToken).ConfigureAwait(false);
         if (existing != null)
         {
             return existing;
@@ -366,7 +366,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         // The inbox event is recorded before the decision runs. If the decision then throws, the
         // recorded event stays unmarked, and a retry with the same key returns it without
         // deciding.
-        FuseIntegrationInboxEventRecord recorded = await repository.RecordInboxEventAsync(new FuseIntegrationInboxEventRecord(NewUid(), request.ProviderKey.Trim(), request.TenantProviderBindingUid.Trim(), request.ExternalEventId.Trim(), request.ExternalInstallationId.Trim(), request.RequestPath.Trim(), request.SignatureVerified, DateTime.UtcNow, null, request.PayloadHash.Trim(), request.PayloadJson.Trim(), request.IdempotencyKey.Trim(), FuseIntegrationEventStatus.Pending, 0, null, null, null, NewUid(), null, request.ResolvedTenantUid.Trim()), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        FuseIntegrationInboxEventRecord recorded = await repository.RecordInboxEventAsync(new FuseIntegrationInboxEventRecord(NewUid(), request.ProviderKey.Trim(), request.TenantProviderBindingUid.Trim(), request.ExternalEventId.Trim(), request.ExternalInstallationId.Trim(), request.RequestPath.Trim(), request.SignatureVerified, DateTime.UtcNow, null, request.PayloadHash.Trim(), request.PayloadJson.Trim(), request.IdempotencyKey.Trim(), FuseIntegrationEventStatus.Pending, 0, null, null, null, NewUid(), null, request.ResolvedTenantUid.Trim()), cancellationToken).ConfigureAwait(false);
         // The inbox UID becomes the decision's evidence reference, and the external event ID fills
         // the fifth constructor slot, linking the decision back to the provider event.
         FuseApprovalDecisionRequest decision = new FuseApprovalDecisionRequest(request.ActorUid, request.ActorDisplayName, request.Surface, request.Rationale, recorded.InboxUid, request.ExternalEventId);
@@ -375,17 +375,17 @@ public sealed class FuseApprovalService : IFuseApprovalService
         switch (request.Action)
         {
             case FuseApprovalDecisionAction.Approve:
-                await ApproveAsync(request.ApprovalRequestUid, decision, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                await ApproveAsync(request.ApprovalRequestUid, decision, cancellationToken).ConfigureAwait(false);
                 break;
             case FuseApprovalDecisionAction.Reject:
-                await RejectAsync(request.ApprovalRequestUid, decision, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                await RejectAsync(request.ApprovalRequestUid, decision, cancellationToken).ConfigureAwait(false);
                 break;
             default:
                 throw new InvalidOperationException($"Inbox action '{request.Action}' is not supported in the first Fuse slice.");
         }
         // A null result from marking processed falls back to the earlier record, which still shows
         // Pending.
-        return await repository.MarkInboxEventProcessedAsync(recorded.InboxUid, cancellationToken).ConfigureAwait(continueOnCapturedContext: false) ?? recorded;
+        return await repository.MarkInboxEventProcessedAsync(recorded.InboxUid, cancellationToken).ConfigureAwait(false) ?? recorded;
     }
 
     public Task<IReadOnlyList<FuseApprovalAuditRecord>> ListAuditAsync(string? approvalRequestUid, CancellationToken cancellationToken = default)
@@ -401,21 +401,21 @@ public sealed class FuseApprovalService : IFuseApprovalService
     public async Task<FuseProviderIntakeDiagnosticsRecord> GetProviderIntakeDiagnosticsAsync(int inboxTake = 250, CancellationToken cancellationToken = default)
     {
         DateTime generatedAtUtc = DateTime.UtcNow;
-        IReadOnlyList<FuseProviderRegistrationRecord> providers = await repository.ListProviderRegistrationsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        IReadOnlyList<FuseTenantProviderBindingRecord> bindings = await repository.ListTenantProviderBindingsAsync((string?)null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        IReadOnlyList<FuseIntegrationInboxEventRecord> inboxEvents = await repository.ListInboxEventsAsync(null, Math.Clamp(inboxTake, 1, 500), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        IReadOnlyList<FuseProviderRegistrationRecord> providers = await repository.ListProviderRegistrationsAsync(cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<FuseTenantProviderBindingRecord> bindings = await repository.ListTenantProviderBindingsAsync((string?)null, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<FuseIntegrationInboxEventRecord> inboxEvents = await repository.ListInboxEventsAsync(null, Math.Clamp(inboxTake, 1, 500), cancellationToken).ConfigureAwait(false);
         return FuseProviderIntakeDiagnosticsBuilder.Build(providers, bindings, inboxEvents, adapterRegistry.ProviderKeys, generatedAtUtc);
     }
 
     public async Task<FuseApprovalNotificationAttemptRecord> QueueNotificationAttemptAsync(FuseApprovalNotificationAttemptRequest request, CancellationToken cancellationToken = default)
     {
         ValidateNotificationAttemptRequest(request);
-        FuseApprovalRequestRecord approval = await repository.FindRequestAsync(request.ApprovalRequestUid.Trim(), cancellationToken).ConfigureAwait(continueOnCapturedContext: false) ?? throw new InvalidOperationException("Approval request '" + request.ApprovalRequestUid + "' was not found for notification attempt.");
+        FuseApprovalRequestRecord approval = await repository.FindRequestAsync(request.ApprovalRequestUid.Trim(), cancellationToken).ConfigureAwait(false) ?? throw new InvalidOperationException("Approval request '" + request.ApprovalRequestUid + "' was not found for notification attempt.");
         // Without a caller key, the key is derived from the request UID and the lowercased
         // channel, target and template. Repeating the same notification returns the first attempt
         // instead of queuing another.
         string idempotencyKey = NormalizeOptional(request.IdempotencyKey) ?? CreateNotificationIdempotencyKey(approval, request);
-        FuseApprovalNotificationAttemptRecord existing = await repository.FindNotificationAttemptByIdempotencyKeyAsync(idempotencyKey, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        FuseApprovalNotificationAttemptRecord existing = await repository.FindNotificationAttemptByIdempotencyKeyAsync(idempotencyKey, cancellationToken).ConfigureAwait(false);
         if (existing != null)
         {
             return existing;
@@ -424,7 +424,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         // The payload is normalized before it is serialized. A missing NextAttemptUtc makes the
         // attempt due immediately.
         FuseApprovalNotificationAttemptRecord record = new FuseApprovalNotificationAttemptRecord(NewUid(), approval.ApprovalRequestUid, approval.TenantUid, request.ChannelKey.Trim(), request.TargetUid.Trim(), request.TargetDisplayName.Trim(), request.TargetType.Trim(), request.DeliveryAddressHash.Trim(), request.TemplateKey.Trim(), JsonSerializer.Serialize(NormalizeDictionary(request.Payload), JsonOptions), idempotencyKey, FuseApprovalNotificationAttemptStatus.Queued, now, null, 0, request.NextAttemptUtc ?? now, null, null, approval.CorrelationUid, null);
-        return await repository.RecordNotificationAttemptAsync(record, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        return await repository.RecordNotificationAttemptAsync(record, cancellationToken).ConfigureAwait(false);
     }
 
     public Task<IReadOnlyList<FuseApprovalNotificationAttemptRecord>> ListNotificationAttemptsAsync(string? approvalRequestUid = null, string? tenantUid = null, FuseApprovalNotificationAttemptStatus? status = null, int take = 100, CancellationToken cancellationToken = default)
@@ -450,7 +450,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         ValidateMobilePushDeviceRegistrationRequest(request);
         DateTime now = DateTime.UtcNow;
         FuseMobilePushDeviceRegistrationRecord record = new FuseMobilePushDeviceRegistrationRecord(NewUid(), request.TenantUid.Trim(), request.OperatorUid.Trim(), request.DeviceUid.Trim(), request.Platform, request.InstallationId.Trim(), request.DeviceTokenHash.Trim(), request.AppVersion.Trim(), request.EnvironmentCode.Trim(), FuseMobilePushDeviceRegistrationStatus.Active, now, now, request.RegisteredBy.Trim(), null);
-        return await repository.UpsertMobilePushDeviceRegistrationAsync(record, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        return await repository.UpsertMobilePushDeviceRegistrationAsync(record, cancellationToken).ConfigureAwait(false);
     }
 
     public Task<IReadOnlyList<FuseMobilePushDeviceRegistrationRecord>> ListMobilePushDeviceRegistrationsAsync(string tenantUid, string? operatorUid = null, bool includeDisabled = false, int take = 100, CancellationToken cancellationToken = default)
@@ -475,7 +475,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         // Evidence rows come from the tenant-filtered queue. The date, product, environment, kind
         // and status filters then apply only within those at most 500 rows, so older matching
         // requests can be absent from the counts.
-        IReadOnlyList<FuseApprovalQueueItemRecord> queue = await ListApprovalQueueAsync(null, requestedTake, normalizedTenantUid, null, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        IReadOnlyList<FuseApprovalQueueItemRecord> queue = await ListApprovalQueueAsync(null, requestedTake, normalizedTenantUid, null, cancellationToken).ConfigureAwait(false);
         FuseApprovalQueueItemRecord[] filteredApprovals = (from row in queue
             where !fromUtc.HasValue || row.CreatedUtc >= fromUtc.Value
             where !toUtc.HasValue || row.CreatedUtc <= toUtc.Value
@@ -484,13 +484,13 @@ public sealed class FuseApprovalService : IFuseApprovalService
             where normalizedRequestKind == null || row.RequestKind.Equals(normalizedRequestKind, StringComparison.OrdinalIgnoreCase)
             where !status.HasValue || row.Status == status.Value
             select row).Take(requestedTake).ToArray();
-        IReadOnlyList<FuseProviderRegistrationRecord> providers = await ListProviderRegistrationsForTenantAsync(normalizedTenantUid, 100, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        IReadOnlyList<FuseTenantProviderBindingRecord> providerBindings = await ListTenantProviderBindingsAsync(normalizedTenantUid, null, 100, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        IReadOnlyList<FuseMobilePushDeviceRegistrationRecord> mobileRegistrations = await ListMobilePushDeviceRegistrationsAsync(normalizedTenantUid, null, includeDisabled: true, 100, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        IReadOnlyList<FuseApprovalNotificationAttemptRecord> notificationAttempts = await ListNotificationAttemptsAsync(null, normalizedTenantUid, null, 100, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        IReadOnlyList<FuseProviderRegistrationRecord> providers = await ListProviderRegistrationsForTenantAsync(normalizedTenantUid, 100, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<FuseTenantProviderBindingRecord> providerBindings = await ListTenantProviderBindingsAsync(normalizedTenantUid, null, 100, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<FuseMobilePushDeviceRegistrationRecord> mobileRegistrations = await ListMobilePushDeviceRegistrationsAsync(normalizedTenantUid, null, includeDisabled: true, 100, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<FuseApprovalNotificationAttemptRecord> notificationAttempts = await ListNotificationAttemptsAsync(null, normalizedTenantUid, null, 100, cancellationToken).ConfigureAwait(false);
         // Count maps are built case-insensitively. Sample UIDs are the ten newest filtered
         // approvals.
-        return new FuseTenantEvidencePackagePreviewRecord(normalizedTenantUid, DateTime.UtcNow, fromUtc, toUtc, normalizedProductCode, normalizedEnvironmentCode, normalizedRequestKind, status, filteredApprovals.Length, filteredApprovals.Count((FuseApprovalQueueItemRecord row) => IsActiveQueueStatus(row.Status)), filteredApprovals.Count((FuseApprovalQueueItemRecord row) => row.IsExpired), providers.Count, providerBindings.Count, mobileRegistrations.Count, notificationAttempts.Count, filteredApprovals.GroupBy((FuseApprovalQueueItemRecord row) => ToStatusCode(row.Status)).OrderBy(group => group.Key, StringComparer.Ordinal).ToDictionary(group => group.Key, (group) => group.Count(), StringComparer.OrdinalIgnoreCase), notificationAttempts.GroupBy((FuseApprovalNotificationAttemptRecord row) => row.Status.ToString()).OrderBy(group => group.Key, StringComparer.Ordinal).ToDictionary(group => group.Key, (group) => group.Count(), StringComparer.OrdinalIgnoreCase), CreateEvidenceSources(filteredApprovals.Length, providers.Count, providerBindings.Count, mobileRegistrations.Count, notificationAttempts.Count), new string[3] { "Tenant-wide evidence package generation is preview-only in this slice.", "Export artifact creation, saved export jobs, reviewer notes, and export audit are follow-up work.", "Raw scopes, payload JSON, delivery hashes, credential references, webhook secret references, and secret values are intentionally excluded." }, (from row in filteredApprovals.OrderByDescending((FuseApprovalQueueItemRecord row) => row.CreatedUtc).Take(10)
+        return new FuseTenantEvidencePackagePreviewRecord(normalizedTenantUid, DateTime.UtcNow, fromUtc, toUtc, normalizedProductCode, normalizedEnvironmentCode, normalizedRequestKind, status, filteredApprovals.Length, filteredApprovals.Count(row => IsActiveQueueStatus(row.Status)), filteredApprovals.Count(row => row.IsExpired), providers.Count, providerBindings.Count, mobileRegistrations.Count, notificationAttempts.Count, filteredApprovals.GroupBy(row => ToStatusCode(row.Status)).OrderBy(group => group.Key, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase), notificationAttempts.GroupBy(row => row.Status.ToString()).OrderBy(group => group.Key, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase), CreateEvidenceSources(filteredApprovals.Length, providers.Count, providerBindings.Count, mobileRegistrations.Count, notificationAttempts.Count), new string[3] { "Tenant-wide evidence package generation is preview-only in this slice.", "Export artifact creation, saved export jobs, reviewer notes, and export audit are follow-up work.", "Raw scopes, payload JSON, delivery hashes, credential references, webhook secret references, and secret values are intentionally excluded." }, (from row in filteredApprovals.OrderByDescending(row => row.CreatedUtc).Take(10)
             select row.ApprovalRequestUid).ToArray());
     }
 
@@ -514,7 +514,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         }
         // A missing request returns null instead of throwing, so callers can tell "not found"
         // apart from a rejected transition.
-        FuseApprovalRequestRecord existing = await repository.FindRequestAsync(approvalRequestUid.Trim(), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        FuseApprovalRequestRecord existing = await repository.FindRequestAsync(approvalRequestUid.Trim(), cancellationToken).ConfigureAwait(false);
         if (existing == null)
         {
             return null;
@@ -551,7 +551,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         FuseApprovalLeaseRecord lease = ((action != FuseApprovalDecisionAction.Approve) ? null : new FuseApprovalLeaseRecord(NewUid(), existing.ApprovalRequestUid, existing.Requester.SubjectUid, JsonSerializer.Serialize(existing.RequestedScope, JsonOptions), now, now.AddMinutes(15.0), 1, 0, null, Convert.ToHexString(Guid.NewGuid().ToByteArray())));
         // The decision, status change, audit row, outbox event and optional lease are handed to
         // the repository in a single call, so they can be written together.
-        return await repository.DecideAsync(existing.ApprovalRequestUid, decision, targetStatus, audit, outbox, lease, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        return await repository.DecideAsync(existing.ApprovalRequestUid, decision, targetStatus, audit, outbox, lease, cancellationToken).ConfigureAwait(false);
     }
 
     private static FuseApprovalAuditRecord CreateAudit(FuseApprovalRequestRecord request, string actorUid, string surface, string action, string outcome, string? rationale, string? evidenceRef, string? traceId = null)
@@ -1058,7 +1058,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         {
             return (from pair in values
                 where !string.IsNullOrWhiteSpace(pair.Key)
-                select pair).ToDictionary((KeyValuePair<string, string> pair) => pair.Key.Trim(), (KeyValuePair<string, string> pair) => (pair.Value == null) ? string.Empty : pair.Value.Trim(), StringComparer.OrdinalIgnoreCase);
+                select pair).ToDictionary(pair => pair.Key.Trim(), pair => (pair.Value == null) ? string.Empty : pair.Value.Trim(), StringComparer.OrdinalIgnoreCase);
         }
         return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     }
@@ -1078,7 +1078,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         {
             array = (from value in values
                 where !string.IsNullOrWhiteSpace(value)
-                select value.Trim()).Distinct<string>(StringComparer.OrdinalIgnoreCase).ToArray<string>();
+                select value.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         }
         return array ?? Array.Empty<string>();
     }
