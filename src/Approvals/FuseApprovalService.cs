@@ -5,11 +5,11 @@ namespace Elveto.Fuse.Modules.Approvals;
 
 public sealed class FuseApprovalService : IFuseApprovalService
 {
-    private IFuseApprovalRepository repository;
+    private readonly IFuseApprovalRepository repository;
 
-    private IFuseApprovalRequestDescriptorRegistry descriptorRegistry;
+    private readonly IFuseApprovalRequestDescriptorRegistry descriptorRegistry;
 
-    private IFuseProviderAdapterRegistry adapterRegistry;
+    private readonly IFuseProviderAdapterRegistry adapterRegistry;
 
     private const string AreaCode = "EN";
 
@@ -71,7 +71,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
             EnabledApprovalSurfaces = NormalizeList(policy.EnabledApprovalSurfaces),
             WatchApprovalMode = NormalizeOptional(policy.WatchApprovalMode) ?? "open-on-phone",
             Source = NormalizeOptional(policy.Source) ?? "fuse-tenant-policy",
-            EffectiveUtc = ((policy.EffectiveUtc == default) ? DateTime.UtcNow : policy.EffectiveUtc)
+            EffectiveUtc = policy.EffectiveUtc == default ? DateTime.UtcNow : policy.EffectiveUtc
         };
         return repository.UpsertTenantOperatorPolicyAsync(normalized, cancellationToken);
     }
@@ -80,23 +80,23 @@ public sealed class FuseApprovalService : IFuseApprovalService
     {
         // This default is returned but not stored. Each call gets a fresh EffectiveUtc, and watch
         // approval is off.
-        return new FuseTenantOperatorPolicyRecord(tenantUid, DefaultTenantCachedSessionMaxAgeHours, AllowEmailApproval: true, AllowMobileApproval: true, AllowDesktopApproval: true, AllowWebApproval: true, new string[3] { "mobile", "desktop", "web" }, AllowWatchApproval: false, "open-on-phone", "fuse-default-tenant-policy", DateTime.UtcNow);
+        return new FuseTenantOperatorPolicyRecord(tenantUid, DefaultTenantCachedSessionMaxAgeHours, AllowEmailApproval: true, AllowMobileApproval: true, AllowDesktopApproval: true, AllowWebApproval: true, new[] { "mobile", "desktop", "web" }, AllowWatchApproval: false, "open-on-phone", "fuse-default-tenant-policy", DateTime.UtcNow);
     }
 
     public Task<FuseApprovalRequestRecord> CreateApprovalRequestAsync(FuseApprovalRequestCreateRequest request, CancellationToken cancellationToken = default)
     {
         ValidateCreateRequest(request);
-        FuseApprovalRequestDescriptor fuseApprovalRequestDescriptor = RequireDescriptor(request.RequestKind, request.RiskLevel);
-        FuseApprovalPolicyEvaluationContext evaluationContext = new FuseApprovalPolicyEvaluationContext(request, fuseApprovalRequestDescriptor);
+        FuseApprovalRequestDescriptor descriptor = RequireDescriptor(request.RequestKind, request.RiskLevel);
+        FuseApprovalPolicyEvaluationContext evaluationContext = new FuseApprovalPolicyEvaluationContext(request, descriptor);
         // A policy refusal throws. The message is the policy's reason, or a message naming the
         // policy code when there is no reason.
-        FuseApprovalPolicyEvaluationRecord approvalPolicyEvaluationRecord = policyEvaluator.EvaluateCreateRequest(evaluationContext);
-        if (!approvalPolicyEvaluationRecord.Allowed)
+        FuseApprovalPolicyEvaluationRecord policy = policyEvaluator.EvaluateCreateRequest(evaluationContext);
+        if (!policy.Allowed)
         {
-            throw new InvalidOperationException(approvalPolicyEvaluationRecord.Reason ?? "Approval policy '" + approvalPolicyEvaluationRecord.PolicyCode + "' rejected the request.");
+            throw new InvalidOperationException(policy.Reason ?? "Approval policy '" + policy.PolicyCode + "' rejected the request.");
         }
-        IReadOnlyList<FuseApproverTargetRecord> approvers = approverResolver.ResolveApprovers(evaluationContext, approvalPolicyEvaluationRecord);
-        FuseApprovalDistributionPlanRecord distributionPlan = distributionPlanner.CreateDistributionPlan(evaluationContext, approvalPolicyEvaluationRecord, approvers);
+        IReadOnlyList<FuseApproverTargetRecord> approvers = approverResolver.ResolveApprovers(evaluationContext, policy);
+        FuseApprovalDistributionPlanRecord distributionPlan = distributionPlanner.CreateDistributionPlan(evaluationContext, policy, approvers);
         DateTime now = DateTime.UtcNow;
         string uid = NewUid();
         // A blank correlation UID is replaced by a new one, so every request has a correlation
@@ -105,7 +105,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         IReadOnlyDictionary<string, string> requestedScope = NormalizeDictionary(request.RequestedScope);
         // New requests always start Pending, with created and updated times equal. The metadata
         // JSON holds the distribution plan that later approver checks read.
-        FuseApprovalRequestRecord record = new FuseApprovalRequestRecord(uid, request.TenantUid.Trim(), request.ProductCode.Trim(), request.EnvironmentCode.Trim(), request.RequestKind.Trim(), request.RiskLevel, NormalizeRequester(request.Requester), request.SubjectType.Trim(), request.SubjectUid.Trim(), request.Reason.Trim(), FuseApprovalRequestStatus.Pending, now, now, request.ExpiresUtc, correlationUid, requestedScope, CreateRequestMetadata(fuseApprovalRequestDescriptor, approvalPolicyEvaluationRecord, distributionPlan));
+        FuseApprovalRequestRecord record = new FuseApprovalRequestRecord(uid, request.TenantUid.Trim(), request.ProductCode.Trim(), request.EnvironmentCode.Trim(), request.RequestKind.Trim(), request.RiskLevel, NormalizeRequester(request.Requester), request.SubjectType.Trim(), request.SubjectUid.Trim(), request.Reason.Trim(), FuseApprovalRequestStatus.Pending, now, now, request.ExpiresUtc, correlationUid, requestedScope, CreateRequestMetadata(descriptor, policy, distributionPlan));
         // Creation is audited as actor "system" on surface "api", whoever submitted the request.
         FuseApprovalAuditRecord audit = CreateAudit(record, "system", "api", "approval-request-created", "succeeded", request.Reason, null, null);
         FuseIntegrationOutboxEventRecord outbox = CreateOutbox(record, "fuse.approval.requested.v1", FuseApprovalRequestStatus.Pending, "api", now);
@@ -127,7 +127,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         // With a tenant or approver filter, the filter runs in memory after the fetch. For that
         // reason up to 250 candidates are read, and then cut to the caller's take. Matches beyond
         // the first 250 rows the repository returns are never seen.
-        int candidateTake = ((normalizedTenantUid == null && normalizedApproverUid == null) ? requestedTake : 250);
+        int candidateTake = normalizedTenantUid == null && normalizedApproverUid == null ? requestedTake : 250;
         // The filter runs before Take, so a take of 10 returns up to 10 matching rows rather than
         // 10 rows that are then filtered.
         return (from request in await repository.ListRequestsAsync(status, candidateTake, cancellationToken).ConfigureAwait(false)
@@ -151,7 +151,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         Dictionary<string, int> statusCounts = items.GroupBy(item => item.Status).ToDictionary(group => ToStatusCode(group.Key), group => group.Count(), StringComparer.OrdinalIgnoreCase);
         // Max dwell is null when nothing is active, so an empty queue is not reported as zero
         // dwell.
-        return new FuseApprovalQueueHealthRecord(now, items.Length, activeItems.Length, activeItems.Count(item => item.Status == FuseApprovalRequestStatus.Pending), activeItems.Count(item => item.Status == FuseApprovalRequestStatus.Claimed), activeItems.Count(item => IsBreachingSoon(item, breachingSoonThreshold)), activeItems.Count(item => item.IsExpired), items.Count(item => item.Status == FuseApprovalRequestStatus.Expired), (activeItems.Length != 0) ? activeItems.Max(item => item.DwellSeconds) : ((int?)null), statusCounts, topAttentionItems);
+        return new FuseApprovalQueueHealthRecord(now, items.Length, activeItems.Length, activeItems.Count(item => item.Status == FuseApprovalRequestStatus.Pending), activeItems.Count(item => item.Status == FuseApprovalRequestStatus.Claimed), activeItems.Count(item => IsBreachingSoon(item, breachingSoonThreshold)), activeItems.Count(item => item.IsExpired), items.Count(item => item.Status == FuseApprovalRequestStatus.Expired), activeItems.Length != 0 ? activeItems.Max(item => item.DwellSeconds) : null, statusCounts, topAttentionItems);
     }
 
     public Task<FuseApprovalRequestRecord?> GetApprovalRequestAsync(string approvalRequestUid, CancellationToken cancellationToken = default)
@@ -402,7 +402,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
     {
         DateTime generatedAtUtc = DateTime.UtcNow;
         IReadOnlyList<FuseProviderRegistrationRecord> providers = await repository.ListProviderRegistrationsAsync(cancellationToken).ConfigureAwait(false);
-        IReadOnlyList<FuseTenantProviderBindingRecord> bindings = await repository.ListTenantProviderBindingsAsync((string?)null, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<FuseTenantProviderBindingRecord> bindings = await repository.ListTenantProviderBindingsAsync(null, cancellationToken).ConfigureAwait(false);
         IReadOnlyList<FuseIntegrationInboxEventRecord> inboxEvents = await repository.ListInboxEventsAsync(null, Math.Clamp(inboxTake, 1, 500), cancellationToken).ConfigureAwait(false);
         return FuseProviderIntakeDiagnosticsBuilder.Build(providers, bindings, inboxEvents, adapterRegistry.ProviderKeys, generatedAtUtc);
     }
@@ -490,7 +490,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         IReadOnlyList<FuseApprovalNotificationAttemptRecord> notificationAttempts = await ListNotificationAttemptsAsync(null, normalizedTenantUid, null, 100, cancellationToken).ConfigureAwait(false);
         // Count maps are built case-insensitively. Sample UIDs are the ten newest filtered
         // approvals.
-        return new FuseTenantEvidencePackagePreviewRecord(normalizedTenantUid, DateTime.UtcNow, fromUtc, toUtc, normalizedProductCode, normalizedEnvironmentCode, normalizedRequestKind, status, filteredApprovals.Length, filteredApprovals.Count(row => IsActiveQueueStatus(row.Status)), filteredApprovals.Count(row => row.IsExpired), providers.Count, providerBindings.Count, mobileRegistrations.Count, notificationAttempts.Count, filteredApprovals.GroupBy(row => ToStatusCode(row.Status)).OrderBy(group => group.Key, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase), notificationAttempts.GroupBy(row => row.Status.ToString()).OrderBy(group => group.Key, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase), CreateEvidenceSources(filteredApprovals.Length, providers.Count, providerBindings.Count, mobileRegistrations.Count, notificationAttempts.Count), new string[3] { "Tenant-wide evidence package generation is preview-only in this slice.", "Export artifact creation, saved export jobs, reviewer notes, and export audit are follow-up work.", "Raw scopes, payload JSON, delivery hashes, credential references, webhook secret references, and secret values are intentionally excluded." }, (from row in filteredApprovals.OrderByDescending(row => row.CreatedUtc).Take(10)
+        return new FuseTenantEvidencePackagePreviewRecord(normalizedTenantUid, DateTime.UtcNow, fromUtc, toUtc, normalizedProductCode, normalizedEnvironmentCode, normalizedRequestKind, status, filteredApprovals.Length, filteredApprovals.Count(row => IsActiveQueueStatus(row.Status)), filteredApprovals.Count(row => row.IsExpired), providers.Count, providerBindings.Count, mobileRegistrations.Count, notificationAttempts.Count, filteredApprovals.GroupBy(row => ToStatusCode(row.Status)).OrderBy(group => group.Key, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase), notificationAttempts.GroupBy(row => row.Status.ToString()).OrderBy(group => group.Key, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase), CreateEvidenceSources(filteredApprovals.Length, providers.Count, providerBindings.Count, mobileRegistrations.Count, notificationAttempts.Count), new[] { "Tenant-wide evidence package generation is preview-only in this slice.", "Export artifact creation, saved export jobs, reviewer notes, and export audit are follow-up work.", "Raw scopes, payload JSON, delivery hashes, credential references, webhook secret references, and secret values are intentionally excluded." }, (from row in filteredApprovals.OrderByDescending(row => row.CreatedUtc).Take(10)
             select row.ApprovalRequestUid).ToArray());
     }
 
@@ -548,7 +548,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         // bound to the original requester's subject UID, and scoped to the request's
         // RequestedScope serialized as JSON. The last value is the hex form of a fresh GUID's 16
         // bytes, so it is 32 characters long. Every other action passes a null lease.
-        FuseApprovalLeaseRecord lease = ((action != FuseApprovalDecisionAction.Approve) ? null : new FuseApprovalLeaseRecord(NewUid(), existing.ApprovalRequestUid, existing.Requester.SubjectUid, JsonSerializer.Serialize(existing.RequestedScope, JsonOptions), now, now.AddMinutes(15.0), 1, 0, null, Convert.ToHexString(Guid.NewGuid().ToByteArray())));
+        FuseApprovalLeaseRecord lease = action != FuseApprovalDecisionAction.Approve ? null : new FuseApprovalLeaseRecord(NewUid(), existing.ApprovalRequestUid, existing.Requester.SubjectUid, JsonSerializer.Serialize(existing.RequestedScope, JsonOptions), now, now.AddMinutes(15.0), 1, 0, null, Convert.ToHexString(Guid.NewGuid().ToByteArray()));
         // The decision, status change, audit row, outbox event and optional lease are handed to
         // the repository in a single call, so they can be written together.
         return await repository.DecideAsync(existing.ApprovalRequestUid, decision, targetStatus, audit, outbox, lease, cancellationToken).ConfigureAwait(false);
@@ -577,8 +577,8 @@ public sealed class FuseApprovalService : IFuseApprovalService
             producer = default(DateTime?),
             source = new
             {
-                area = "EN",
-                product = "FS",
+                area = AreaCode,
+                product = ProductCode,
                 module = surface,
                 environment = request.EnvironmentCode
             },
@@ -603,9 +603,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         };
         // The outbox row carries the envelope's own event UID and idempotency key, so the stored
         // columns match the serialized JSON exactly.
-        string envelopeId = envelope.eventUid;
-        string idempotencyKey = envelope.idempotencyKey;
-        return new FuseIntegrationOutboxEventRecord(NewUid(), envelopeId, "1.0", eventType, "approval_request", request.ApprovalRequestUid, request.TenantUid, "EN", "FS", surface, request.EnvironmentCode, JsonSerializer.Serialize(envelope, JsonOptions), idempotencyKey, JsonSerializer.Serialize(envelope.routing, JsonOptions), now, null, 0, FuseIntegrationEventStatus.Pending, null, null, null, request.CorrelationUid, null);
+        return new FuseIntegrationOutboxEventRecord(NewUid(), envelope.eventUid, "1.0", eventType, "approval_request", request.ApprovalRequestUid, request.TenantUid, AreaCode, ProductCode, surface, request.EnvironmentCode, JsonSerializer.Serialize(envelope, JsonOptions), envelope.idempotencyKey, JsonSerializer.Serialize(envelope.routing, JsonOptions), now, null, 0, FuseIntegrationEventStatus.Pending, null, null, null, request.CorrelationUid, null);
     }
 
     private static FuseIntegrationOutboxEventRecord CreateLeaseOutbox(FuseApprovalRequestRecord request, FuseApprovalLeaseRecord lease, string eventType, string surface, DateTime now)
@@ -627,14 +625,14 @@ public sealed class FuseApprovalService : IFuseApprovalService
             eventType = eventType,
             occurredUtc = now,
             producer = default(DateTime?),
-            source = new { area = "EN", product = "FS", module = surface, environment = request.EnvironmentCode },
+            source = new { area = AreaCode, product = ProductCode, module = surface, environment = request.EnvironmentCode },
             subject = new { tenant = request.TenantUid, approvalRequestUid = request.ApprovalRequestUid },
             idempotencyKey = $"fs:approval-lease:{lease.LeaseUid}:redeemed:{lease.UseCount + 1}",
             routing = new { target = "transform", endpoint = "/api/elveto/operations/imports/fuse-events", reason = "approval-control" },
             data = data,
             extensions = new { traceId = (string?)null, correlationId = request.CorrelationUid }
         };
-        return new FuseIntegrationOutboxEventRecord(NewUid(), envelope.eventUid, "1.0", eventType, "approval_lease", lease.LeaseUid, request.TenantUid, "EN", "FS", surface, request.EnvironmentCode, JsonSerializer.Serialize(envelope, JsonOptions), envelope.idempotencyKey, JsonSerializer.Serialize(envelope.routing, JsonOptions), now, null, 0, FuseIntegrationEventStatus.Pending, null, null, null, request.CorrelationUid, null);
+        return new FuseIntegrationOutboxEventRecord(NewUid(), envelope.eventUid, "1.0", eventType, "approval_lease", lease.LeaseUid, request.TenantUid, AreaCode, ProductCode, surface, request.EnvironmentCode, JsonSerializer.Serialize(envelope, JsonOptions), envelope.idempotencyKey, JsonSerializer.Serialize(envelope.routing, JsonOptions), now, null, 0, FuseIntegrationEventStatus.Pending, null, null, null, request.CorrelationUid, null);
     }
 
     private static void ValidateStateTransition(FuseApprovalRequestRecord existing, FuseApprovalDecisionAction action)
@@ -715,7 +713,7 @@ public sealed class FuseApprovalService : IFuseApprovalService
         int dwellSeconds = Math.Max(0, (int)(now - request.CreatedUtc).TotalSeconds);
         // This is negative once the request has expired. The cast truncates toward zero, so 0.9
         // seconds left becomes 0.
-        int? secondsUntilExpiry = request.ExpiresUtc.HasValue ? new int?((int)(request.ExpiresUtc.Value - now).TotalSeconds) : ((int?)null);
+        int? secondsUntilExpiry = request.ExpiresUtc.HasValue ? (int)(request.ExpiresUtc.Value - now).TotalSeconds : null;
         // An item is expired exactly at ExpiresUtc, using <=. A request without an expiry is never
         // expired.
         return new FuseApprovalQueueItemRecord(request.ApprovalRequestUid, request.TenantUid, request.ProductCode, request.EnvironmentCode, request.RequestKind, request.RiskLevel, request.Requester, request.SubjectType, request.SubjectUid, request.Status, request.CreatedUtc, request.UpdatedUtc, request.ExpiresUtc, dwellSeconds, secondsUntilExpiry, request.ExpiresUtc.HasValue && request.ExpiresUtc.Value <= now, request.CorrelationUid);
@@ -912,12 +910,12 @@ public sealed class FuseApprovalService : IFuseApprovalService
     {
         // An unknown kind is an argument error. A known kind with a disallowed risk level is an
         // operation error.
-        FuseApprovalRequestDescriptor fuseApprovalRequestDescriptor = descriptorRegistry.FindDescriptor(requestKind) ?? throw new ArgumentException("Request kind '" + requestKind + "' is not registered.", "requestKind");
-        if (!fuseApprovalRequestDescriptor.RiskLevels.Contains(riskLevel))
+        FuseApprovalRequestDescriptor descriptor = descriptorRegistry.FindDescriptor(requestKind) ?? throw new ArgumentException("Request kind '" + requestKind + "' is not registered.", "requestKind");
+        if (!descriptor.RiskLevels.Contains(riskLevel))
         {
-            throw new InvalidOperationException($"Risk level '{riskLevel}' is not allowed for request kind '{fuseApprovalRequestDescriptor.Kind}'.");
+            throw new InvalidOperationException($"Risk level '{riskLevel}' is not allowed for request kind '{descriptor.Kind}'.");
         }
-        return fuseApprovalRequestDescriptor;
+        return descriptor;
     }
 
     private static void ValidateDecisionRequest(FuseApprovalDecisionRequest request)
@@ -1020,16 +1018,14 @@ public sealed class FuseApprovalService : IFuseApprovalService
 
     private static string CreateNotificationIdempotencyKey(FuseApprovalRequestRecord approval, FuseApprovalNotificationAttemptRequest request)
     {
-        char separator = ':';
         // For example, request "abc", channel "Email", target "U1" and template "T" give
         // "fs:notification:abc:email:u1:t". The request UID keeps its case.
-        string[] values = ["fs", "notification", approval.ApprovalRequestUid, request.ChannelKey.Trim().ToLowerInvariant(), request.TargetUid.Trim().ToLowerInvariant(), request.TemplateKey.Trim().ToLowerInvariant()];
-        return string.Join(separator, values);
+        return string.Join(':', "fs", "notification", approval.ApprovalRequestUid, request.ChannelKey.Trim().ToLowerInvariant(), request.TargetUid.Trim().ToLowerInvariant(), request.TemplateKey.Trim().ToLowerInvariant());
     }
 
     private static IReadOnlyList<FuseEvidenceSourceSummaryRecord> CreateEvidenceSources(int approvalRequestCount, int providerRegistrationCount, int tenantProviderBindingCount, int mobilePushRegistrationCount, int notificationAttemptCount)
     {
-        return new FuseEvidenceSourceSummaryRecord[5]
+        return new[]
         {
             new FuseEvidenceSourceSummaryRecord("approval-requests", "Approval requests", approvalRequestCount, "/api/fuse/approval-requests/{approvalRequestUid}", "request-specific", "Request detail exposes decisions, audit events, metadata-only leases, outbox events, and timeline rows by approval request UID."),
             new FuseEvidenceSourceSummaryRecord("provider-registrations", "Provider registrations", providerRegistrationCount, "/api/fuse/provider-intake/providers", "tenant-scoped", "Provider posture includes adapter capabilities and ingress posture without credential material."),
@@ -1069,18 +1065,13 @@ public sealed class FuseApprovalService : IFuseApprovalService
     /// </summary>
     private static IReadOnlyList<string> NormalizeList(IReadOnlyList<string>? values)
     {
-        string[] array;
-        if (values == null)
+        if (values != null)
         {
-            array = null;
-        }
-        else
-        {
-            array = (from value in values
+            return (from value in values
                 where !string.IsNullOrWhiteSpace(value)
                 select value.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         }
-        return array ?? Array.Empty<string>();
+        return Array.Empty<string>();
     }
 
     private static string? NormalizeOptional(string? value)
