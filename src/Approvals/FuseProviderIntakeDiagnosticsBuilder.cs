@@ -69,15 +69,14 @@ namespace Elveto.Fuse.Modules.Approvals
                     .OrderByDescending(row => row.CreatedUtc)
                     .FirstOrDefault();
 
-            var lastEvents = inboxEvents
+            var providerEvents = inboxEvents
                 .Where(row => row.ProviderKey.Equals(providerKey, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(row => row.ReceivedUtc)
                 .ToArray();
-            // Despite the name, this is the newest dead-letter event for the provider, or the
-            // newest event of any status when none is dead-lettered; the status and the last-event
-            // field both read it.
-            var lastDeadLetterEvent = lastEvents.FirstOrDefault(row => row.Status == FuseIntegrationEventStatus.DeadLetter)
-                ?? lastEvents.FirstOrDefault();
+            // This is the newest dead-letter event for the provider, or the newest event of any
+            // status when none is dead-lettered; the status and the last-event field both read it.
+            var lastEvent = providerEvents.FirstOrDefault(row => row.Status == FuseIntegrationEventStatus.DeadLetter)
+                ?? providerEvents.FirstOrDefault();
 
             var adapterRegistered = adapterProviderKeys.Contains(providerKey, StringComparer.OrdinalIgnoreCase);
             var ingressPath = $"/api/fuse/inbox/{providerKey}";
@@ -86,7 +85,7 @@ namespace Elveto.Fuse.Modules.Approvals
             return new FuseProviderIntakeProviderRecord(
                 providerKey,
                 registration?.ProviderFamily ?? providerKey,
-                ComputeWebhookIntakeStatus(registration, binding, lastDeadLetterEvent, adapterRegistered),
+                ComputeWebhookIntakeStatus(registration, binding, lastEvent, adapterRegistered),
                 ingressPath,
                 websocketPath,
                 ComputeBindingReferencePosture(binding, generatedAtUtc),
@@ -99,7 +98,7 @@ namespace Elveto.Fuse.Modules.Approvals
                 binding?.Status ?? string.Empty,
                 binding?.LastReviewedUtc,
                 binding?.LastRotatedUtc,
-                lastDeadLetterEvent is null ? null : ToLastInboxEvent(lastDeadLetterEvent));
+                lastEvent is null ? null : ToLastInboxEvent(lastEvent));
         }
 
         private static FuseWebhookIntakeStatus ComputeWebhookIntakeStatus(
