@@ -206,8 +206,8 @@ public sealed class FuseGitHubProviderAdapterScaffold :
             };
         }
 
-        // These fields are read only after the signature passes; missing fields presumably come
-        // back as empty strings, and the result is still marked valid.
+        // These fields are read only after the signature passes; missing fields come back as
+        // empty strings, and the result is still marked valid.
         string approvalRequestUid = ProviderScaffoldingValidation.ReadString(
             document.RootElement,
             "fuse",
