@@ -1,4 +1,5 @@
 using Elveto.Fuse.Modules.Approvals;
+using Elveto.Fuse.Modules.Secrets;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
@@ -20,15 +21,15 @@ public static class ServiceCollectionExtensions
         // The concrete catalog is registered once, and both catalog interfaces below forward to
         // it. Writes through the writable interface are then visible to readers. Registering each
         // interface with its own type would give two separate dictionaries.
-        services.TryAddSingleton<Elveto.Fuse.Modules.Secrets.InMemoryElvetoSecretsCatalog>();
-        services.TryAddSingleton<Elveto.Fuse.Modules.Secrets.IWritableElvetoSecretsCatalog>(provider =>
-            provider.GetRequiredService<Elveto.Fuse.Modules.Secrets.InMemoryElvetoSecretsCatalog>());
-        services.TryAddSingleton<Elveto.Fuse.Modules.Secrets.IElvetoSecretsCatalog>(provider =>
-            provider.GetRequiredService<Elveto.Fuse.Modules.Secrets.InMemoryElvetoSecretsCatalog>());
-        services.TryAddSingleton<Elveto.Fuse.Modules.Secrets.IElvetoSecretEncryptedValueStore, Elveto.Fuse.Modules.Secrets.InMemoryElvetoSecretEncryptedValueStore>();
-        services.TryAddSingleton<Elveto.Fuse.Modules.Secrets.IElvetoSecretValueProtector, Elveto.Fuse.Modules.Secrets.RejectingElvetoSecretValueProtector>();
-        services.TryAddScoped<Elveto.Fuse.Modules.Secrets.IElvetoSecretValueWriteService, Elveto.Fuse.Modules.Secrets.ElvetoSecretValueWriteService>();
-        services.TryAddScoped<Elveto.Fuse.Modules.Secrets.IElvetoSecretValueReleaseService, Elveto.Fuse.Modules.Secrets.ElvetoSecretValueReleaseService>();
+        services.TryAddSingleton<InMemoryElvetoSecretsCatalog>();
+        services.TryAddSingleton<IWritableElvetoSecretsCatalog>(provider =>
+            provider.GetRequiredService<InMemoryElvetoSecretsCatalog>());
+        services.TryAddSingleton<IElvetoSecretsCatalog>(provider =>
+            provider.GetRequiredService<InMemoryElvetoSecretsCatalog>());
+        services.TryAddSingleton<IElvetoSecretEncryptedValueStore, InMemoryElvetoSecretEncryptedValueStore>();
+        services.TryAddSingleton<IElvetoSecretValueProtector, RejectingElvetoSecretValueProtector>();
+        services.TryAddScoped<IElvetoSecretValueWriteService, ElvetoSecretValueWriteService>();
+        services.TryAddScoped<IElvetoSecretValueReleaseService, ElvetoSecretValueReleaseService>();
         services.TryAddScoped<IFuseSecretReleaseAdapterRegistry, FuseSecretReleaseAdapterRegistry>();
         // TryAddEnumerable skips an identical service and implementation pair, so repeated calls
         // register each adapter only once.
