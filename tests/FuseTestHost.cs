@@ -39,11 +39,8 @@ internal static class FuseTestHost
     /// <summary>
     /// Runs one call in a scope of its own, as a host's request would.
     /// </summary>
-    public static async Task<T> Call<T>(this ServiceProvider provider, Func<IFuseApprovalService, Task<T>> call)
-    {
-        using var scope = provider.CreateScope();
-        return await call(scope.ServiceProvider.GetRequiredService<IFuseApprovalService>());
-    }
+    public static Task<T> Call<T>(this ServiceProvider provider, Func<IFuseApprovalService, Task<T>> call)
+        => provider.Call<IFuseApprovalService, T>(call);
 
     public static async Task<T> Call<TService, T>(this ServiceProvider provider, Func<TService, Task<T>> call)
         where TService : notnull
